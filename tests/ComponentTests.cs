@@ -136,7 +136,7 @@ namespace GDALSSIS.Tests
         [InlineData(typeof(OGR.Area.Area), "VS_ISBROKEN")]
         [InlineData(typeof(OGR.ExportToJSON.ExportToJSON), "VS_ISBROKEN")]
         [InlineData(typeof(OGR.ConvexHull.ConvexHull), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.ExportToKML.ExportToKML), "VS_ISCORRUPT")]
+        [InlineData(typeof(OGR.ExportToKML.ExportToKML), "VS_ISBROKEN")]
         [InlineData(typeof(OGR.Centroid.Centroid), "VS_ISBROKEN")]
         [InlineData(typeof(OGR.Explode.Explode), "VS_ISBROKEN")]
         [InlineData(typeof(OGR.IsSimple.IsSimple), "VS_ISBROKEN")]

@@ -38,7 +38,7 @@ namespace GDALSSIS.OGR.ExportToKML
                 (ComponentMetaData.InputCollection[0].InputColumnCollection[0].DataType != DataType.DT_IMAGE))
             {
                 ComponentMetaData.FireError(0, ComponentMetaData.Name, "Invalid input column data type", string.Empty, 0, out cancel);
-                return DTSValidationStatus.VS_ISCORRUPT;
+                return DTSValidationStatus.VS_ISBROKEN;
             }
 
             return validationStatus;

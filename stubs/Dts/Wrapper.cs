@@ -12,8 +12,7 @@ namespace Microsoft.SqlServer.Dts.Pipeline.Wrapper
     public enum DTSValidationStatus
     {
         VS_ISVALID,
-        VS_ISBROKEN,
-        VS_ISCORRUPT
+        VS_ISBROKEN
     }
 
     public enum DTSRowDisposition
