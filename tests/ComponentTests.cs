@@ -131,23 +131,23 @@ namespace GDALSSIS.Tests
         }
 
         [Theory]
-        [InlineData(typeof(OGR.Boundary.Boundary), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.ExportToWKT.ExportToWKT), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.Area.Area), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.ExportToJSON.ExportToJSON), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.ConvexHull.ConvexHull), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.ExportToKML.ExportToKML), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.Centroid.Centroid), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.Explode.Explode), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.IsSimple.IsSimple), "VS_ISBROKEN")]
-        [InlineData(typeof(OGR.Simplify.Simplify), "VS_ISBROKEN")]
-        public void ValidateRefusesAGeometryColumnThatIsNotAnImage(Type type, string status)
+        [InlineData(typeof(OGR.Boundary.Boundary))]
+        [InlineData(typeof(OGR.ExportToWKT.ExportToWKT))]
+        [InlineData(typeof(OGR.Area.Area))]
+        [InlineData(typeof(OGR.ExportToJSON.ExportToJSON))]
+        [InlineData(typeof(OGR.ConvexHull.ConvexHull))]
+        [InlineData(typeof(OGR.ExportToKML.ExportToKML))]
+        [InlineData(typeof(OGR.Centroid.Centroid))]
+        [InlineData(typeof(OGR.Explode.Explode))]
+        [InlineData(typeof(OGR.IsSimple.IsSimple))]
+        [InlineData(typeof(OGR.Simplify.Simplify))]
+        public void ValidateRefusesAGeometryColumnThatIsNotAnImage(Type type)
         {
             var runner = new ComponentRunner((PipelineComponent)Activator.CreateInstance(type), DataType.DT_NTEXT, DTSRowDisposition.RD_FailComponent);
 
             var error = Assert.Throws<InvalidOperationException>(() => runner.Run(new[] { Convert.FromHexString(Point) }));
 
-            Assert.Equal(status + ": Invalid input column data type", error.Message);
+            Assert.Equal("VS_ISBROKEN: Invalid input column data type", error.Message);
         }
 
         [Fact]
