@@ -5,7 +5,6 @@ using Microsoft.SqlServer.Dts.Pipeline.Wrapper;
 using Microsoft.SqlServer.Dts.Runtime.Wrapper;
 
 using GDALSSIS.Core;
-using GDALSSIS.OGR.ConvexHull;
 
 namespace GDALSSIS.OGR.ConvexHull
 {

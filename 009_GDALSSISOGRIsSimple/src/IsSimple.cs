@@ -1,6 +1,4 @@
-using GDALSSIS;
 using GDALSSIS.Core;
-using GDALSSIS.OGR.IsSimple;
 using Microsoft.SqlServer.Dts.Pipeline;
 using Microsoft.SqlServer.Dts.Pipeline.Wrapper;
 using Microsoft.SqlServer.Dts.Runtime.Wrapper;
