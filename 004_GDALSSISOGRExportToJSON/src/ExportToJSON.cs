@@ -25,11 +25,11 @@ namespace GDALSSIS.OGR.ExportToJSON
                 output = ComponentMetaData.OutputCollection[0];
             }
 
-            var wktOutput = output.OutputColumnCollection.New();
-            wktOutput.Name = "JSON";
-            wktOutput.Description = "JSON";
+            var jsonColumn = output.OutputColumnCollection.New();
+            jsonColumn.Name = "JSON";
+            jsonColumn.Description = "JSON";
             // DT_NTEXT has no length limit, so large geometries' GeoJSON text is not truncated.
-            wktOutput.SetDataTypeProperties(DataType.DT_NTEXT, 0, 0, 0, 0);
+            jsonColumn.SetDataTypeProperties(DataType.DT_NTEXT, 0, 0, 0, 0);
         }
 
         public override DTSValidationStatus Validate()

@@ -13,19 +13,19 @@ namespace GDALSSIS.OGR.IsSimple
     {
       base.ProvideComponentProperties();
 
-      IDTSOutput100 errorOutput;
+      IDTSOutput100 output;
       // The Simple column goes on whichever of the first two outputs is not flagged as the error
       // output, so it works with either output order.
       if (ComponentMetaData.OutputCollection[0].IsErrorOut)
       {
-        errorOutput = ComponentMetaData.OutputCollection[1];
+        output = ComponentMetaData.OutputCollection[1];
       }
       else
       {
-        errorOutput = ComponentMetaData.OutputCollection[0];
+        output = ComponentMetaData.OutputCollection[0];
       }
 
-      IDTSOutputColumn100 outputColumn = errorOutput.OutputColumnCollection.New();
+      IDTSOutputColumn100 outputColumn = output.OutputColumnCollection.New();
       outputColumn.Name = "Simple";
       outputColumn.Description = "Simple";
       outputColumn.SetDataTypeProperties(DataType.DT_BOOL, 0, 0, 0, 0);
