@@ -12,7 +12,7 @@ namespace GDALSSIS.OGR.Boundary
         public override DTSValidationStatus Validate()
         {
             DTSValidationStatus result = base.Validate();
-            bool flag;
+            bool cancel;
             if (result == DTSValidationStatus.VS_ISVALID)
             {
                 // So the component has been validated, but this type
@@ -22,7 +22,7 @@ namespace GDALSSIS.OGR.Boundary
                     // If the input column type is incorrect, log an
                     // error and return a suitable status.
                     ComponentMetaData.FireError(0, ComponentMetaData.Name, "Invalid input column data type",
-                                                string.Empty, 0, out flag);
+                                                string.Empty, 0, out cancel);
                     // Only the first column of the first input is checked, so any other columns
                     // are never inspected here.
                     return DTSValidationStatus.VS_ISBROKEN;

@@ -35,12 +35,12 @@ namespace GDALSSIS.OGR.ExportToWKT
             if (status != DTSValidationStatus.VS_ISVALID)
                 return status;
 
-            bool fire;
+            bool cancel;
             // Only the first input column is checked; transform reads the column at the buffer
             // index it is given.
             if (ComponentMetaData.InputCollection[0].InputColumnCollection[0].DataType != DataType.DT_IMAGE)
             {
-                ComponentMetaData.FireError(0, ComponentMetaData.Name, "Invalid input column data type", string.Empty, 0, out fire);
+                ComponentMetaData.FireError(0, ComponentMetaData.Name, "Invalid input column data type", string.Empty, 0, out cancel);
                 return DTSValidationStatus.VS_ISBROKEN;
             }
 

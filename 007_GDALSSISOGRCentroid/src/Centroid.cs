@@ -14,14 +14,14 @@ namespace GDALSSIS.OGR.Centroid
             // The type check runs only when the base checks passed, so their status is returned
             // unchanged otherwise.
             DTSValidationStatus validationStatus = base.Validate();
-            bool someError;
+            bool cancel;
             if (validationStatus == DTSValidationStatus.VS_ISVALID)
             {
                 // Only the first column of the first input is checked, and it must be DT_IMAGE so
                 // it can be read as WKB.
                 if (ComponentMetaData.InputCollection[0].InputColumnCollection[0].DataType != Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_IMAGE)
                 {
-                    ComponentMetaData.FireError(errorCode: 0, subComponent: ComponentMetaData.Name, description: "Invalid input column data type", helpFile: string.Empty, helpContext: 0, cancel: out someError);
+                    ComponentMetaData.FireError(errorCode: 0, subComponent: ComponentMetaData.Name, description: "Invalid input column data type", helpFile: string.Empty, helpContext: 0, cancel: out cancel);
                     return DTSValidationStatus.VS_ISBROKEN;
                 }
             }
