@@ -33,21 +33,21 @@ namespace GDALSSIS.OGR.Centroid
         /// </summary>
         public override void transform(ref PipelineBuffer buffer, int defaultOutputId, int inputColumnBufferIndex, int outputColumnBufferIndex)
         {
-            byte[] input = new byte[buffer.GetBlobLength(inputColumnBufferIndex)];
-            input = buffer.GetBlobData(inputColumnBufferIndex, 0, input.Length);
+            byte[] wkb = new byte[buffer.GetBlobLength(inputColumnBufferIndex)];
+            wkb = buffer.GetBlobData(inputColumnBufferIndex, 0, wkb.Length);
 
-            Geometry geo = Geometry.CreateFromWkb(input);
+            Geometry geo = Geometry.CreateFromWkb(wkb);
             //Get Centroid
             geo = geo.Centroid();
 
             // Sizing the array from WkbSize makes ExportToWkb fill it exactly.
-            input = new byte[geo.WkbSize()];
-            geo.ExportToWkb(input);
+            wkb = new byte[geo.WkbSize()];
+            geo.ExportToWkb(wkb);
 
             // Clearing the blob first keeps the centroid bytes from being appended after the
             // original shape.
             buffer.ResetBlobData(inputColumnBufferIndex);
-            buffer.AddBlobData(inputColumnBufferIndex, input);
+            buffer.AddBlobData(inputColumnBufferIndex, wkb);
 
             buffer.DirectRow(defaultOutputId);
         }

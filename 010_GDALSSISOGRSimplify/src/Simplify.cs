@@ -58,20 +58,20 @@ namespace GDALSSIS.OGR.Simplify
         {
             // The blob length sizes the array so the whole geometry is read in one call from
             // offset 0.
-            byte[] val = new byte[buffer.GetBlobLength(inputColumnBufferIndex)];
-            val = buffer.GetBlobData(inputColumnBufferIndex, 0, val.Length);
+            byte[] wkb = new byte[buffer.GetBlobLength(inputColumnBufferIndex)];
+            wkb = buffer.GetBlobData(inputColumnBufferIndex, 0, wkb.Length);
 
-            OSGeo.OGR.Geometry geom = OSGeo.OGR.Geometry.CreateFromWkb(val);
+            OSGeo.OGR.Geometry geom = OSGeo.OGR.Geometry.CreateFromWkb(wkb);
 
             geom = geom.Simplify(tolerance);
 
-            val = new byte[geom.WkbSize()];
-            geom.ExportToWkb(val);
+            wkb = new byte[geom.WkbSize()];
+            geom.ExportToWkb(wkb);
 
             // The simplified bytes replace the input column's blob in place; resetting first keeps
             // the appended data from following the old geometry.
             buffer.ResetBlobData(inputColumnBufferIndex);
-            buffer.AddBlobData(inputColumnBufferIndex, val);
+            buffer.AddBlobData(inputColumnBufferIndex, wkb);
 
             // Every row goes to the default output, simplified or not.
             buffer.DirectRow(defaultOutputId);
